@@ -339,7 +339,7 @@ namespace ExplosiveDecoupler
                     try
                     {
                         t.part.temperature += t.damage;
-                        t.part.AddThermalFlux((double)t.damage);
+                        t.part.AddThermalFlux(t.damage);
                     }
                     catch (System.Exception) { }
                 }
